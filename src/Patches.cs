@@ -1,0 +1,2 @@
+using HarmonyLib;
+using UnityEngine;

@@ -1,0 +1,3 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
