@@ -311,8 +311,8 @@ internal static class Training
     private static bool Far(Player player, bool training)
     {
         if (Dummy == null) return true;
-        // Ranged weapons allow a gap up to 30. Melee allows StandDistance plus a margin: 2.5
-        // during training, 1.4 when starting.
+        // Ranged weapons allow a gap up to 30. Melee allows MaxDistance during training, and
+        // StandDistance plus a margin, 1.4, when starting.
         if (IsRanged(player)) return Gap(player) > 30f;
         float gap = Gap(player);
         // This is logged only once per game run, since loggedGap is never set back to false.
@@ -321,7 +321,7 @@ internal static class Training
             loggedGap = true;
             TrainingDummyPlugin.Log.LogInfo("Training Dummy: gap to the dummy " + gap.ToString("0.00") + " m, colliders: " + Dummy.ColliderKinds());
         }
-        return gap > StandDistance + (training ? 1.5f : 0.4f);
+        return gap > (training ? TrainingDummyPlugin.MaxDistance.Value : StandDistance + 0.4f);
     }
 
     private static Dictionary<string, int> AmmoOf(Player player)
