@@ -212,10 +212,7 @@ public class GameCamera : MonoBehaviour
     }
 }
 
-public class CraftingStation : MonoBehaviour
-{
-    public string m_name = "";
-}
+public class CraftingStation : MonoBehaviour { }
 
 public class PieceTable : MonoBehaviour
 {
@@ -408,9 +405,8 @@ public class HitData
 {
     public struct DamageTypes
     {
-        public float m_damage;
         public float m_blunt;
-        public float GetTotalDamage() { return m_damage + m_blunt; }
+        public float GetTotalDamage() { return m_blunt; }
     }
 
     public DamageTypes m_damage;

@@ -30,7 +30,7 @@ public static class GameAssets
         box.size = new Vector3(0.6f, 2f, 0.6f);
 
         GameObject bench = Make("piece_workbench");
-        bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        bench.AddComponent<CraftingStation>();
         bench.AddComponent<Piece>().m_name = "$piece_workbench";
 
         GameObject hammer = Item(Make("Hammer"), "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1);

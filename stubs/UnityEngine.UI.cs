@@ -46,14 +46,10 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor;
         public Color highlightedColor;
     }
 
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite;
-    }
+    public struct SpriteState { }
 
     public class Selectable : UIBehaviour
     {

@@ -316,7 +316,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, Tab, Escape, E, W, LeftShift, LeftControl, RightControl }
+    public enum KeyCode { None, Escape, W, LeftControl, RightControl }
     public enum CursorLockMode { None, Locked, Confined }
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }

@@ -9,22 +9,6 @@ namespace TrainingDummy.Tests
 {
     public class SessionTests
     {
-        /// <summary>A placed dummy with Ruby in it and the player holding what it trains with.</summary>
-        private static Host Ready(int rubies, params string[] items)
-        {
-            Host host = WorldTests.WithDummy();
-            foreach (string item in items)
-            {
-                host.Do("give " + item);
-                host.Do("equip " + item);
-            }
-            host.Do("give Ruby " + rubies);
-            host.Do("use");
-            host.Do("shift Ruby");
-            host.Do("click add");
-            return host;
-        }
-
         private static float Stored(Host host) { return host.Dummy.GetComponent<ZNetView>().GetZDO().GetFloat("td_min", 0f); }
         private static Character DummyCharacter(Host host) { return host.Dummy.GetComponent<Character>(); }
         private static void Hit(Host host, HitData hit) { host.Player.RPC_Damage(0L, hit); }
@@ -63,7 +47,7 @@ namespace TrainingDummy.Tests
         [Fact]
         public void FromAfarThePlayerWalksUpOrGivesUpAfterEightSeconds()
         {
-            using (Host host = Ready(1, "SwordIron"))
+            using (Host host = WorldTests.Ready(1, "SwordIron"))
             {
                 host.Player.transform.position = new Vector3(0f, 0f, -1.3f);
                 host.Do("click start");
@@ -87,7 +71,7 @@ namespace TrainingDummy.Tests
         [Fact]
         public void SwingsGainTheBonusCostNoDurabilityAndSpendStoredTime()
         {
-            using (Host host = Ready(1, "SwordIron"))
+            using (Host host = WorldTests.Ready(1, "SwordIron"))
             {
                 host.Player.transform.position = new Vector3(0f, 0f, 0.6f);
                 Skills skills = host.Player.GetSkills();
@@ -107,7 +91,7 @@ namespace TrainingDummy.Tests
         [Fact]
         public void BelowLowStaminaThePlayerRestsUntilResumeStamina()
         {
-            using (Host host = Ready(5, "SwordIron"))
+            using (Host host = WorldTests.Ready(5, "SwordIron"))
             {
                 host.Do("click start");
                 int swings = -1;
@@ -128,7 +112,7 @@ namespace TrainingDummy.Tests
         [Fact]
         public void BlockModeBlocksTheDummysHarmlessHits()
         {
-            using (Host host = Ready(5, "ShieldWood"))
+            using (Host host = WorldTests.Ready(5, "ShieldWood"))
             {
                 Assert.False(BaseAI.IsEnemy(DummyCharacter(host), host.Player));
                 host.Do("click start");
@@ -147,7 +131,7 @@ namespace TrainingDummy.Tests
         [Fact]
         public void BowsAndCrossbowsShootWithoutUsingUpAmmunition()
         {
-            using (Host host = Ready(5, "Bow"))
+            using (Host host = WorldTests.Ready(5, "Bow"))
             {
                 host.Do("give ArrowWood 10");
                 host.Do("click start");
@@ -171,7 +155,7 @@ namespace TrainingDummy.Tests
         [Fact]
         public void WalkingStrayingOrDyingEndsTheSession()
         {
-            using (Host host = Ready(5, "SwordIron"))
+            using (Host host = WorldTests.Ready(5, "SwordIron"))
             {
                 host.Do("click start");
                 host.Do("wait 1");
@@ -207,7 +191,7 @@ namespace TrainingDummy.Tests
         [Fact]
         public void TheSessionEndsWhenTheTimeRunsOutOrStopIsClicked()
         {
-            using (Host host = Ready(1, "SwordIron"))
+            using (Host host = WorldTests.Ready(1, "SwordIron"))
             {
                 host.Do("click start");
                 host.Do("wait 10");
@@ -237,7 +221,7 @@ namespace TrainingDummy.Tests
         public void TheDummyBantersNearbySparksWhenLowAndCreaksWhenTrained()
         {
             ((HashSet<string>)typeof(TrainingDummyUse).GetField("described", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            using (Host host = Ready(0, "Bow"))
+            using (Host host = WorldTests.Ready(0, "Bow"))
             {
                 host.Do("give ArrowWood 5");
                 host.Do("give SurtlingCore");

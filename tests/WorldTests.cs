@@ -21,6 +21,22 @@ namespace TrainingDummy.Tests
             return host;
         }
 
+        /// <summary>A placed dummy with Ruby in it and the player holding what it trains with.</summary>
+        internal static Host Ready(int rubies, params string[] items)
+        {
+            Host host = WithDummy();
+            foreach (string item in items)
+            {
+                host.Do("give " + item);
+                host.Do("equip " + item);
+            }
+            host.Do("give Ruby " + rubies);
+            host.Do("use");
+            host.Do("shift Ruby");
+            host.Do("click add");
+            return host;
+        }
+
         private static int Listed()
         {
             PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -63,6 +79,23 @@ namespace TrainingDummy.Tests
                 Assert.Contains(host.Log, l => l.StartsWith("[Warning:Training Dummy] The game's piece_TrainingDummy was not found"));
                 Assert.Equal(0, Listed());
                 Assert.Null(ZNetScene.instance.GetPrefab(DummySeals.PrefabName));
+            }
+        }
+
+        [Fact]
+        public void TheGamesRecipeIsKeptAndAMissingFallbackMaterialIsLeftOut()
+        {
+            using (var host = new Host(Path.Combine(Folders.Fresh(), "BepInEx"), prefabs =>
+            {
+                var ruby = prefabs.Single(p => p.name == "Ruby").GetComponent<ItemDrop>();
+                prefabs.Single(p => p.name == "piece_TrainingDummy").GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ruby, m_amount = 2 } };
+            }))
+                Assert.Contains(host.Log, l => l.EndsWith("recipe of the game's piece: Rubyx2."));
+
+            using (var host = new Host(Path.Combine(Folders.Fresh(), "BepInEx"), prefabs => prefabs.RemoveAll(p => p.name == "Flint")))
+            {
+                Assert.Contains("[Warning:Training Dummy] DummySeals: requirement Flint not found, left out.", host.Log);
+                Assert.Contains(host.Log, l => l.EndsWith("recipe plain: Woodx20 LeatherScrapsx10."));
             }
         }
 
