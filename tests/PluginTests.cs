@@ -51,6 +51,19 @@ namespace TrainingDummy.Tests
         private static void Nothing() { }
 
         [Fact]
+        public void TheMaterialsListDropsBadEntriesAndSortsByMinutes()
+        {
+            GameObject go = Load(Folders.Fresh());
+            try
+            {
+                TrainingDummyPlugin.ItemMinutes.Value = "Ruby=4, Bad,Eitr=x,Guck=0,Flint=1=2, Wood = 2.5";
+                Assert.Equal(new[] { "Wood", "Ruby" }, TrainingItems.All.Select(p => p.Key));
+                Assert.Equal(2.5f, TrainingItems.All[0].Value);
+            }
+            finally { Object.Destroy(go); }
+        }
+
+        [Fact]
         public void AFreshConfigGetsTheEightEntriesWithTheirDefaults()
         {
             string root = Folders.Fresh();
