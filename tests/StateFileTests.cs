@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -136,6 +137,24 @@ namespace TrainingDummy.Tests
             StateFile.Append(path, "two");
             Assert.Equal(new[] { "one", "two" }, File.ReadAllLines(path));
             Assert.Equal(new[] { "one", "two" }, File.ReadAllLines(SaveCopy));
+
+            // the data file cannot take the line (immutable) and the save folder's copy is gone:
+            // that copy is seeded from the data file and still gets the line
+            File.Delete(SaveCopy);
+            Chattr("+i", path);
+            try { StateFile.Append(path, "three"); }
+            finally { Chattr("-i", path); }
+            Assert.Equal(new[] { "one", "two" }, File.ReadAllLines(path));
+            Assert.Equal(new[] { "one", "two", "three" }, File.ReadAllLines(SaveCopy));
+        }
+
+        private static void Chattr(string flag, string file)
+        {
+            using (var chattr = Process.Start("chattr", new[] { flag, file }))
+            {
+                chattr.WaitForExit();
+                Assert.Equal(0, chattr.ExitCode);
+            }
         }
 
         [Fact]

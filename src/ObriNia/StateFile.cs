@@ -522,16 +522,17 @@ namespace ObriNia
 				// AppendAllText creates the data-folder file when it is missing.
 				try { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.AppendAllText(path, text); any = true; }
 				catch (Exception ex) { WarnOnce("append:" + path, "State file " + name + " could not be written in BepInEx/data (" + ex.Message + "); the other copies are written."); }
+				var dataHasLine = any;
 				foreach (var atPath in MirrorPaths(path))
 				{
 					try
 					{
 						Directory.CreateDirectory(Path.GetDirectoryName(atPath));
-						// A missing copy gets the whole data-folder file, which already holds the
-						// new line, rather than the line alone. Only when that file is missing too
-						// is the line written on its own.
+						// A missing copy gets the whole data-folder file rather than the line alone,
+						// and the line after it when that file could not take the line. Only when
+						// that file is missing too is the line written on its own.
 						if (File.Exists(atPath)) File.AppendAllText(atPath, text);
-						else if (File.Exists(path)) File.Copy(path, atPath);
+						else if (File.Exists(path)) { File.Copy(path, atPath); if (!dataHasLine) File.AppendAllText(atPath, text); }
 						else File.AppendAllText(atPath, text);
 						any = true;
 					}
