@@ -153,33 +153,44 @@ namespace TrainingDummy.Tests
         }
 
         [Fact]
-        public void WalkingStrayingOrDyingEndsTheSession()
+        public void WalkingOrStrayingPausesUntilEAndDyingEndsTheSession()
         {
             using (Host host = WorldTests.Ready(5, "SwordIron"))
             {
                 host.Do("click start");
                 host.Do("wait 1");
+                Rigidbody body = host.Player.GetComponent<Rigidbody>();
+                Assert.NotEqual(RigidbodyConstraints.None, body.constraints);
                 string walked = host.Do("walk 1");
-                Assert.False(Training.Active);
+                Assert.True(Training.Active && Training.Paused);
+                Assert.Equal(RigidbodyConstraints.None, body.constraints);
                 Assert.Matches("chat TD_DummySeals: [A-Z ,!?'-]+$", walked);
+                Assert.StartsWith("DummySeals (paused)", host.Do("hover").Split('\n')[1]);
+                float stored = Stored(host);
+                host.Do("wait 3");
+                Assert.Equal(stored, Stored(host));
 
-                host.Do("use");
-                host.Do("click start");
+                host.Player.transform.position = new Vector3(0f, 0f, 0.5f);
+                Assert.Equal("top-left: Training continues.", host.Do("use"));
+                Assert.False(Training.Paused);
+                Assert.False(TrainingWindow.IsOpen);
+                Assert.NotEqual(RigidbodyConstraints.None, body.constraints);
                 host.Do("wait 1");
                 Vector3 anchor = host.Player.transform.position;
                 host.Player.transform.position = anchor + new Vector3(0.1f, 0f, 0f);
                 host.Do("wait 0.1");
                 Assert.Equal(anchor.ToString(), host.Player.transform.position.ToString());
-                // within MaxDistance (3.2 m) the session goes on; beyond it, it stops
+                // within MaxDistance (3.2 m) the session goes on; beyond it, it pauses, and E
+                // from there does not resume it
                 host.Player.transform.position = new Vector3(0f, 0f, 2f - 0.3f - 2.9f);
                 host.Do("wait 0.1");
-                Assert.True(Training.Active);
+                Assert.False(Training.Paused);
                 host.Player.transform.position = new Vector3(0f, 0f, 2f - 0.3f - 3.5f);
                 host.Do("wait 0.1");
-                Assert.False(Training.Active);
+                Assert.True(Training.Active && Training.Paused);
+                Assert.Equal("centre: Step up to the dummy to continue.", host.Do("use"));
+                Assert.True(Training.Paused);
 
-                host.Do("use");
-                host.Do("click start");
                 var killing = new HitData();
                 killing.m_damage.m_blunt = 1000f;
                 Hit(host, killing);

@@ -233,8 +233,8 @@ internal static class Training
             return;
         }
         // The anchor is taken again, so Hold does not pull the player back to where training
-        // paused.
-        if (player != null) anchor = player.transform.position;
+        // paused, and the player is held there again.
+        if (player != null) Settle(player);
         Paused = false;
         Resting = false;
         nextAttack = Time.time + 0.6f;
@@ -243,8 +243,13 @@ internal static class Training
 
     internal static void Pause(string why)
     {
-        // A pause is a full Stop with quit set, which scolds when a session was running.
-        if (Active) Stop(why, true);
+        // A pause keeps the session and its time, lets the player move, and scolds; E on the
+        // dummy resumes it.
+        if (!Active) return;
+        Paused = true;
+        Unfreeze();
+        if (why != "") Say(why, false);
+        if (Dummy != null) Dummy.Scold();
     }
 
     internal static void Stop(string why, bool quit = false)

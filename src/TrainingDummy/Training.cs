@@ -296,6 +296,8 @@ namespace TrainingDummy
             // Only a tap by the local player opens the panel; holding E or another humanoid does
             // nothing.
             if (hold || user != (Humanoid)Player.m_localPlayer) return false;
+            // On the dummy of a paused session the tap resumes it instead.
+            if (Training.Paused && Training.Dummy == this) { Training.Resume(); return true; }
             TrainingWindow.Open(this);
             return true;
         }
